@@ -385,11 +385,14 @@ namespace SpotifyDiscordRPC
                     track.Title != _currentTrack.Title ||
                     track.Artist != _currentTrack.Artist)
                 {
-                    _currentTrack = track;
                     // Back-dates the start by the reported progress: 30000 ms of progress at
                     // 12:00:30 gives a start time of 12:00:00 UTC.
                     _trackStartTime = DateTime.UtcNow.AddMilliseconds(-(track?.ProgressMs ?? 0));
                 }
+
+                // Every poll replaces the track, so progress and pause reach the window and the
+                // status file.
+                _currentTrack = track;
 
                 if (_currentTrack == null)
                 {
