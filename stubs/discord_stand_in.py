@@ -8,11 +8,10 @@ stubs/pypresence.py and the DiscordRichPresence package alike.
 import json
 import os
 import socketserver
-import struct
 
-from pypresence import socket_path
+from pypresence import CLOSE, FRAME, HANDSHAKE, receive_frame, send_frame, socket_path
 
-HANDSHAKE, FRAME, CLOSE, PING, PONG = 0, 1, 2, 3, 4
+PING, PONG = 3, 4
 
 READY = {
     "cmd": "DISPATCH",
@@ -29,35 +28,21 @@ READY = {
 class Connection(socketserver.BaseRequestHandler):
     def handle(self):
         while True:
-            header = self._read(8)
-            if header is None:
+            try:
+                opcode, payload = receive_frame(self.request)
+            except ConnectionError:
                 return
-            opcode, length = struct.unpack("<ii", header)
-            payload = json.loads((self._read(length) or b"{}").decode("utf-8"))
             if opcode == HANDSHAKE:
-                self._send(FRAME, READY)
+                send_frame(self.request, FRAME, READY)
             elif opcode == FRAME and payload.get("cmd") == "SET_ACTIVITY":
                 activity = payload["args"].get("activity")
                 print(json.dumps(activity, ensure_ascii=False), flush=True)
-                self._send(FRAME, {"cmd": "SET_ACTIVITY", "data": activity, "evt": None,
-                                   "nonce": payload.get("nonce")})
+                send_frame(self.request, FRAME, {"cmd": "SET_ACTIVITY", "data": activity, "evt": None,
+                                                 "nonce": payload.get("nonce")})
             elif opcode == PING:
-                self._send(PONG, payload)
+                send_frame(self.request, PONG, payload)
             elif opcode == CLOSE:
                 return
-
-    def _send(self, opcode, payload):
-        data = json.dumps(payload).encode("utf-8")
-        self.request.sendall(struct.pack("<ii", opcode, len(data)) + data)
-
-    def _read(self, count):
-        data = b""
-        while len(data) < count:
-            chunk = self.request.recv(count - len(data))
-            if not chunk:
-                return None
-            data += chunk
-        return data
 
 
 class Server(socketserver.ThreadingUnixStreamServer):

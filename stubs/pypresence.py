@@ -21,6 +21,28 @@ def socket_path():
     return os.path.join("/tmp", "discord-ipc-0")
 
 
+def send_frame(sock, opcode, payload):
+    """Writes one frame: int32 little-endian opcode, int32 little-endian length, UTF-8 JSON."""
+    data = json.dumps(payload).encode("utf-8")
+    sock.sendall(struct.pack("<ii", opcode, len(data)) + data)
+
+
+def receive_frame(sock):
+    """Reads one frame as (opcode, payload); raises ConnectionError when the other side closes."""
+    opcode, length = struct.unpack("<ii", _read(sock, 8))
+    return opcode, json.loads(_read(sock, length) or b"{}")
+
+
+def _read(sock, count):
+    data = b""
+    while len(data) < count:
+        chunk = sock.recv(count - len(data))
+        if not chunk:
+            raise ConnectionError("Discord closed the connection")
+        data += chunk
+    return data
+
+
 class Presence:
     def __init__(self, client_id):
         self.client_id = str(client_id)
@@ -30,8 +52,8 @@ class Presence:
         """Opens the socket and sends the handshake; returns Discord's READY."""
         self._socket = socket.socket(socket.AF_UNIX, socket.SOCK_STREAM)
         self._socket.connect(socket_path())
-        self._send(HANDSHAKE, {"v": 1, "client_id": self.client_id})
-        return self._receive()
+        send_frame(self._socket, HANDSHAKE, {"v": 1, "client_id": self.client_id})
+        return receive_frame(self._socket)[1]
 
     def update(self, details=None, state=None, start=None, end=None, large_image=None,
                large_text=None, small_image=None, small_text=None, buttons=None):
@@ -52,27 +74,11 @@ class Presence:
         return self._set_activity(None)
 
     def close(self):
-        self._send(CLOSE, {})
+        send_frame(self._socket, CLOSE, {})
         self._socket.close()
 
     def _set_activity(self, activity):
-        self._send(FRAME, {"cmd": "SET_ACTIVITY", "args": {"pid": os.getpid(), "activity": activity},
-                           "nonce": str(uuid.uuid4())})
-        return self._receive()
-
-    def _send(self, opcode, payload):
-        data = json.dumps(payload).encode("utf-8")
-        self._socket.sendall(struct.pack("<ii", opcode, len(data)) + data)
-
-    def _receive(self):
-        opcode, length = struct.unpack("<ii", self._read(8))
-        return json.loads(self._read(length).decode("utf-8"))
-
-    def _read(self, count):
-        data = b""
-        while len(data) < count:
-            chunk = self._socket.recv(count - len(data))
-            if not chunk:
-                raise ConnectionError("Discord closed the connection")
-            data += chunk
-        return data
+        send_frame(self._socket, FRAME, {"cmd": "SET_ACTIVITY",
+                                         "args": {"pid": os.getpid(), "activity": activity},
+                                         "nonce": str(uuid.uuid4())})
+        return receive_frame(self._socket)[1]
