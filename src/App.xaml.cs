@@ -58,7 +58,9 @@ namespace SpotifyDiscordRPC
 
         public void ShowMainWindow()
         {
-            if (Application.Current.MainWindow == null)
+            // The splash, shown first, becomes the application's main window on its own, so a
+            // null check would never create the real one.
+            if (!(Application.Current.MainWindow is MainWindow))
             {
                 Application.Current.MainWindow = new MainWindow();
             }

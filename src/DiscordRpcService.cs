@@ -18,6 +18,8 @@ namespace SpotifyDiscordRPC
                 if (_isInitialized)
                     return;
 
+                // A client from an earlier call that never became ready is released first.
+                _client?.Dispose();
                 _client = new DiscordRpcClient(clientId)
                 {
                     Logger = new DiscordRPC.Logging.ConsoleLogger() { Level = DiscordRPC.Logging.LogLevel.Warning }

@@ -59,12 +59,15 @@ namespace SpotifyDiscordRPC
             if (_isRunning) return;
             _isRunning = true;
             _cts = new CancellationTokenSource();
+            // The loop keeps its own token, so a Stop then Start never lets an old loop read the
+            // new source and run on beside the new one.
+            var token = _cts.Token;
 
             // The delay uses the token, so Stop ends the wait at once; the resulting cancellation
             // exception ends the task unobserved.
             Task.Run(async () =>
             {
-                while (!_cts.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -74,9 +77,9 @@ namespace SpotifyDiscordRPC
                     {
                         LogError(ex);
                     }
-                    await Task.Delay(1000, _cts.Token);
+                    await Task.Delay(1000, token);
                 }
-            }, _cts.Token);
+            }, token);
         }
 
         private void UpdateStatusFile()

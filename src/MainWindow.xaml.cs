@@ -31,6 +31,7 @@ namespace SpotifyDiscordRPC
         private readonly DispatcherTimer _updateTimer = new DispatcherTimer();
         private readonly FileStatusPublisher _filePublisher;
         private Process _pythonProcess; 
+        private FileSystemWatcher _logWatcher;
         private SpotifyTrack _currentTrack;
         private DateTime _trackStartTime;
 
@@ -194,15 +195,16 @@ namespace SpotifyDiscordRPC
         {
             try
             {
-                // Only a live process is killed; the reference is kept after Dispose, so a later
-                // call reaches HasExited on a disposed object and lands in the catch.
+                // Only a live process is killed; one that ended by itself is released as well, and
+                // the reference is dropped so a later call finds nothing to stop.
                 if (_pythonProcess != null && !_pythonProcess.HasExited)
                 {
                     _pythonProcess.Kill();
                     _pythonProcess.WaitForExit(1000);
-                    _pythonProcess.Dispose();
                     StatusText = "Python скрипт остановлен";
                 }
+                _pythonProcess?.Dispose();
+                _pythonProcess = null;
             }
             catch (Exception)
             {
@@ -250,6 +252,8 @@ namespace SpotifyDiscordRPC
             };
 
             watcher.EnableRaisingEvents = true;
+            // Kept so Cleanup can release it when the window closes.
+            _logWatcher = watcher;
         }
 
         private SpotifyTrack GetCurrentTrackSync()
@@ -417,6 +421,7 @@ namespace SpotifyDiscordRPC
                 _filePublisher.Dispose();
                 _updateTimer.Stop();
                 _httpClient.Dispose();
+                _logWatcher.Dispose();
             }
             catch (Exception)
             {
