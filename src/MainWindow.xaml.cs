@@ -140,11 +140,11 @@ namespace SpotifyDiscordRPC
                 LargeText = _currentTrack.Album,
 
                 Start = _currentTrack.IsPlaying
-                    ? (long?)((DateTimeOffset)_trackStartTime).ToUnixTimeSeconds()
+                    ? ((DateTimeOffset)_trackStartTime).ToUnixTimeSeconds()
                     : null,
 
                 End = _currentTrack.IsPlaying
-                    ? (long?)((DateTimeOffset)_trackStartTime.AddMilliseconds(_currentTrack.DurationMs)).ToUnixTimeSeconds()
+                    ? ((DateTimeOffset)_trackStartTime.AddMilliseconds(_currentTrack.DurationMs)).ToUnixTimeSeconds()
                     : null,
 
                 SmallImage = _currentTrack.IsPlaying ? "play" : "pause",
